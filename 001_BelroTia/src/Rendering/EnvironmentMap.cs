@@ -207,15 +207,15 @@ float4 PrefilterPS(float4 position : SV_POSITION) : SV_TARGET
             {
                 sourceTexture = device.CreateTexture2D(new Texture2DDescription
                 {
-                    Width = image.Width,
-                    Height = image.Height,
+                    Width = (uint)image.Width,
+                    Height = (uint)image.Height,
                     MipLevels = 1,
                     ArraySize = 1,
                     Format = Format.R32G32B32A32_Float,
                     SampleDescription = new SampleDescription(1, 0),
                     Usage = ResourceUsage.Default,
                     BindFlags = BindFlags.ShaderResource
-                }, new[] { new SubresourceData(handle.AddrOfPinnedObject(), image.Width * 16) });
+                }, new[] { new SubresourceData(handle.AddrOfPinnedObject(), (uint)image.Width * 16) });
             }
             finally
             {
@@ -226,9 +226,9 @@ float4 PrefilterPS(float4 position : SV_POSITION) : SV_TARGET
             // this texture.
             var texture = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width,
-                Height = height,
-                MipLevels = mipLevels,
+                Width = (uint)width,
+                Height = (uint)height,
+                MipLevels = (uint)mipLevels,
                 ArraySize = 1,
                 Format = Format.R16G16B16A16_Float,
                 SampleDescription = new SampleDescription(1, 0),
@@ -241,9 +241,9 @@ float4 PrefilterPS(float4 position : SV_POSITION) : SV_TARGET
             // while writing, so it cannot render into the texture it reads.
             var filtered = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width,
-                Height = height,
-                MipLevels = mipLevels,
+                Width = (uint)width,
+                Height = (uint)height,
+                MipLevels = (uint)mipLevels,
                 ArraySize = 1,
                 Format = Format.R16G16B16A16_Float,
                 SampleDescription = new SampleDescription(1, 0),
@@ -335,7 +335,7 @@ float4 PrefilterPS(float4 position : SV_POSITION) : SV_TARGET
 
                 using var rtv = device.CreateRenderTargetView(filtered,
                     new RenderTargetViewDescription(filtered, RenderTargetViewDimension.Texture2D, Format.R16G16B16A16_Float,
-                        mipSlice: mip, firstArraySlice: 0, arraySize: 1));
+                        mipSlice: (uint)mip, firstArraySlice: 0, arraySize: 1));
                 context.OMSetRenderTargets(rtv);
                 // Each slice covers about 65,536 pixels. A 2048-wide mip draws 32 rows at a time,
                 // while any mip wider than 65,536 still draws one row per slice.

@@ -29,7 +29,7 @@ public static class StlLoader
         // With no choice under LayerKey, the whole file is yellow gold.
         var spec = choices.TryGetValue(LayerKey, out MaterialSpec chosen)
             ? chosen
-            : new MaterialSpec(MaterialKind.YellowGold, null);
+            : new MaterialSpec(MaterialKind.Gold, null);
 
         var group = new MaterialGeometry(spec);
         // Trailing points that don't make a whole triangle are ignored.
@@ -48,10 +48,10 @@ public static class StlLoader
         }
 
         return new LoadedModel(
-            Groups: [group],
-            Layers: [new LoadedLayer(LayerKey, LayerKey, spec)],
-            Triangles: positions.Count / 3,
-            SurfacesWithoutMeshes: 0);
+            groups: [group],
+            layers: [new LoadedLayer(LayerKey, LayerKey, spec)],
+            triangleCount: positions.Count / 3,
+            surfacesWithoutMeshes: 0);
     }
 
     private static bool IsBinary(byte[] bytes)

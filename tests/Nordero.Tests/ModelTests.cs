@@ -59,6 +59,12 @@ public class ModelTests
     }
 
     [Fact]
+    public void BuiltInEnvironmentsAreEmbedded()
+    {
+        Assert.All(EnvironmentMap.BuiltIns, b => Assert.True(EnvironmentMap.LoadBuiltInImage(b).Width > 0));
+    }
+
+    [Fact]
     public void HdrImageRefusesOtherFiles()
     {
         var e = Assert.Throws<InvalidDataException>(() => HdrImage.Load(new MemoryStream(Encoding.ASCII.GetBytes("P6\n8 2\n255\n"))));

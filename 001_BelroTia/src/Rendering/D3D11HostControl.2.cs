@@ -33,7 +33,7 @@ public sealed partial class D3D11HostControl : HwndHost
         // support for the HDR format. If none is supported, the count stays at 1 with quality 0.
         for (int sc = _qualitySettings.MsaaSamples; sc > 1; sc /= 2)
         {
-            int quality = _device.CheckMultisampleQualityLevels(Format.R16G16B16A16_Float, sc);
+            int quality = (int)_device.CheckMultisampleQualityLevels(Format.R16G16B16A16_Float, (uint)sc);
             // Quality levels are counted from one, so the highest usable quality index is the
             // reported count minus one.
             if (quality > 0) { _sampleCount = sc; _sampleQuality = quality - 1; break; }
@@ -43,11 +43,11 @@ public sealed partial class D3D11HostControl : HwndHost
 
         // The depth buffer shares this description because a depth target must have the same
         // sample count and quality as the color target it is bound with.
-        var sampleDescription = new SampleDescription(_sampleCount, _sampleQuality);
+        var sampleDescription = new SampleDescription((uint)_sampleCount, (uint)_sampleQuality);
         var msaaTextureDescription = new Texture2DDescription
         {
-            Width = sceneW,
-            Height = sceneH,
+            Width = (uint)sceneW,
+            Height = (uint)sceneH,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.R16G16B16A16_Float,
@@ -61,8 +61,8 @@ public sealed partial class D3D11HostControl : HwndHost
 
         var depthDescription = new Texture2DDescription
         {
-            Width = sceneW,
-            Height = sceneH,
+            Width = (uint)sceneW,
+            Height = (uint)sceneH,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.D32_Float,
@@ -75,8 +75,8 @@ public sealed partial class D3D11HostControl : HwndHost
 
         var resolvedDescription = new Texture2DDescription
         {
-            Width = sceneW,
-            Height = sceneH,
+            Width = (uint)sceneW,
+            Height = (uint)sceneH,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.R16G16B16A16_Float,
@@ -105,8 +105,8 @@ public sealed partial class D3D11HostControl : HwndHost
             _bloomHeights[level] = Math.Max(1, sceneH >> (level + 1));
             _bloomTextures[level] = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = _bloomWidths[level],
-                Height = _bloomHeights[level],
+                Width = (uint)_bloomWidths[level],
+                Height = (uint)_bloomHeights[level],
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Format.R16G16B16A16_Float,
@@ -161,7 +161,7 @@ public sealed partial class D3D11HostControl : HwndHost
         // This must run before ResizeBuffers, because the swap chain cannot resize while any
         // back-buffer view is still alive.
         ReleaseSizeDependentResources();
-        _swapChain.ResizeBuffers(2, pixelWidth, pixelHeight, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
+        _swapChain.ResizeBuffers(2, (uint)pixelWidth, (uint)pixelHeight, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
         CreateSizeDependentResources(pixelWidth, pixelHeight);
     }
 
@@ -358,7 +358,7 @@ public sealed partial class D3D11HostControl : HwndHost
 
         // Unbinding the resolved target lets the next pass read it as a shader resource without a
         // read/write hazard.
-        _context.OMSetRenderTargets(null, null);
+        _context.UnsetRenderTargets();
     }
 
     /// <summary>Running average over the accumulated passes, then bloom + present.</summary>
@@ -436,7 +436,7 @@ public sealed partial class D3D11HostControl : HwndHost
         _context.PSSetShaderResource(0, source);
         _context.Draw(3, 0);
         _context.PSSetShaderResource(0, null);
-        _context.OMSetRenderTargets(null, null);
+        _context.UnsetRenderTargets();
     }
 
     private void WritePostConstants(int sourceWidth, int sourceHeight)
@@ -484,7 +484,7 @@ public sealed partial class D3D11HostControl : HwndHost
         {
             // The pointer is valid only during the callback, because the texture is unmapped right
             // after. Listeners must copy the pixels out before returning.
-            FrameCaptured?.Invoke(mapped.DataPointer, mapped.RowPitch, desc.Width, desc.Height);
+            FrameCaptured?.Invoke(mapped.DataPointer, (int)mapped.RowPitch, (int)desc.Width, (int)desc.Height);
         }
         finally
         {
@@ -585,7 +585,7 @@ public sealed partial class D3D11HostControl : HwndHost
             // The 24-byte stride must match the metal input layout.
             _context.IASetVertexBuffer(0, draw.VertexBuffer, 24, 0);
             _context.IASetIndexBuffer(draw.IndexBuffer, Format.R32_UInt, 0);
-            _context.DrawIndexed(draw.IndexCount, 0, 0);
+            _context.DrawIndexed((uint)draw.IndexCount, 0, 0);
         }
 
         // Color pass with depth test on, depth write off.
@@ -614,7 +614,7 @@ public sealed partial class D3D11HostControl : HwndHost
         // Slots 0 to 4 were bound above and are cleared so later passes start unbound.
         for (int slot = 0; slot <= 4; slot++)
         {
-            _context.PSSetShaderResource(slot, null);
+            _context.PSSetShaderResource((uint)slot, null);
         }
     }
 

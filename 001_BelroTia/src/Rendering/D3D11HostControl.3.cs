@@ -105,7 +105,7 @@ public sealed partial class D3D11HostControl : HwndHost
         _context.VSSetShader(_diamondVertexShader!);
         _context.PSSetShader(_diamondPixelShader!);
 
-        _context.DrawIndexed(buffers.IndexCount, 0, 0);
+        _context.DrawIndexed((uint)buffers.IndexCount, 0, 0);
     }
 
     private void DrawMetalGroup(MaterialSpec material, MaterialDrawBuffers buffers)
@@ -138,7 +138,7 @@ public sealed partial class D3D11HostControl : HwndHost
         _context.PSSetConstantBuffer(1, _perMaterialConstantBuffer);
         _context.PSSetShader(_metalPixelShader!);
 
-        _context.DrawIndexed(buffers.IndexCount, 0, 0);
+        _context.DrawIndexed((uint)buffers.IndexCount, 0, 0);
     }
 
     private sealed class MaterialDrawBuffers
@@ -192,7 +192,7 @@ public sealed partial class D3D11HostControl : HwndHost
         // The entry name is passed both as the entry point and as the source name, so compiler
         // messages name the failing pass.
         var bytecode = Compiler.Compile(
-            PostShaderSource,
+            PostProcessShaderSource.Hlsl,
             entry,
             entry,
             "ps_5_0").Span;

@@ -346,7 +346,7 @@ public sealed partial class D3D11HostControl : HwndHost
             image.CopyPixels(pixels, stride, 0);
             var description = new Texture2DDescription
             {
-                Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+                Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
                 Format = Format.B8G8R8A8_UNorm,
                 SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Default,
@@ -357,7 +357,7 @@ public sealed partial class D3D11HostControl : HwndHost
             GCHandle pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
             try
             {
-                var data = new SubresourceData(pin.AddrOfPinnedObject(), stride);
+                var data = new SubresourceData(pin.AddrOfPinnedObject(), (uint)stride);
                 // The new texture is made before the old one is released, so a failure here leaves
                 // the current sky in place.
                 ID3D11Texture2D texture = _device.CreateTexture2D(description, new[] { data });

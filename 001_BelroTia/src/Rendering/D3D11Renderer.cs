@@ -1002,7 +1002,7 @@ float4 PSMain(VSOutput input) : SV_TARGET
             // needs 32, so it is sized for the larger of the two.
             int materialBufferSize = System.Math.Max(16, 32);
             _perMaterialConstantBuffer = _device.CreateBuffer(new BufferDescription(
-                materialBufferSize, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+                (uint)materialBufferSize, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
 
             // ---------------------------------------------------------------- post-processing shaders
             {

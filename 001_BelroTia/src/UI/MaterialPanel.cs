@@ -88,7 +88,7 @@ public sealed class MaterialPanel : StackPanel
             // Only a switch to a different category applies, using a fixed default kind with no
             // purity.
             if (categoryCombo.SelectedItem is MaterialCategory category && category != current.Kind.Category())
-                Apply(new MaterialSpec(category == MaterialCategory.Gem ? MaterialKind.RoundBrilliant : MaterialKind.Platinum, null));
+                Apply(new MaterialSpec(category == MaterialCategory.Gem ? MaterialKind.Diamond : MaterialKind.Platinum, null));
         };
 
         kindCombo.SelectionChanged += (_, _) =>

@@ -4,7 +4,7 @@ using System.Numerics;
 namespace BelroTia.Rendering
 {
     /// <summary>
-    /// What the render surface draws behind the model. Colours are linear RGB in 0..1.
+    /// What the render surface draws behind the model. Colours are RGB in 0..1, as drawn.
     /// </summary>
     public sealed class BackgroundSettings
     {

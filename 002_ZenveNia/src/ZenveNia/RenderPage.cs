@@ -72,8 +72,8 @@ public sealed class RenderPage : WpfDockPanel
 
         // --- the viewer, with the empty state over it -------------------------------------
         _preview = new PreviewView(
-            twinButtonHint: "Materials are set per layer. Your choices are remembered for this file on this computer.",
-            frameButtonText: "Frame the whole piece");
+            materialsHint: "Materials are set per layer. Your choices are remembered for this file on this computer.",
+            recenterTooltip: "Frame the whole piece");
         var openBig = SmallButton("Open a 3D file…", BrowseForFile);
         openBig.Padding = new System.Windows.Thickness(18, 8, 18, 8);
         openBig.FontSize = 14;

@@ -286,7 +286,8 @@ api.MapGet("/bags/{id}", (string id, HttpContext c) =>
         steps = b.Steps.Select(s => new { step = s.Key, label = s.Label, optional = s.Optional, done = s.DoneAt != null, doneAt = s.DoneAt }),
         files = files.Select(f => new
         {
-            id = f.Id, filename = f.Filename, kind = f.Filename.EndsWith(".3dm", StringComparison.OrdinalIgnoreCase) ? "model" : "attachment",
+            // The kinds the client lists as 3D models: "model3dm" and "stl".
+            id = f.Id, filename = f.Filename, kind = Path.GetExtension(f.Filename).ToLowerInvariant() switch { ".3dm" => "model3dm", ".stl" => "stl", _ => "attachment" },
             size = p.Storage[f.Path].LongLength, inUse = f == model,
         }),
     });

@@ -122,7 +122,7 @@ public sealed class CloudTests
         var bag = await Client.GetBagAsync(summary.Id);
         Assert.Equal("owner", bag.Access);
         var model = Assert.Single(bag.Files);
-        Assert.Equal(("solitaire.3dm", "model", true), (model.Filename, model.Kind, model.InUse));
+        Assert.Equal(("solitaire.3dm", "model3dm", true), (model.Filename, model.Kind, model.InUse));
         Assert.Equal(new[] { "design", "casting", "engraving", "polish" }, bag.Steps.Select(s => s.Step));
         Assert.False(bag.Steps[1].Done);
 

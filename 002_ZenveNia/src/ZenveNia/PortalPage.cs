@@ -158,7 +158,7 @@ public sealed class PortalPage : Grid
         var title = msg["title"].StrOr("Job");
         // only the one object-storage host, https only: never fetch an arbitrary URL the page hands us
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || u.Scheme != "https"
-            || !string.Equals(u.Host, "your-project-id.supabase.co", StringComparison.OrdinalIgnoreCase)) return;
+            || !string.Equals(u.Host, NorderoClient.StorageHost, StringComparison.OrdinalIgnoreCase)) return;
 
         try
         {

@@ -1,3 +1,4 @@
+using System.Numerics;
 using BelroTia.Rendering;
 using Xunit;
 
@@ -46,5 +47,9 @@ public class MaterialRuleTests
         Assert.False(MaterialPresets.IsValidPurity(MaterialKind.Gold, "14k"));
         Assert.Empty(MaterialPresets.GetPurities(MaterialKind.Ruby));
         Assert.Equal("14K Rose Gold", new MaterialSpec(MaterialKind.RoseGold, "14K").ToString());
+        // A metal with no purity is drawn in its default purity's colour, not plain white.
+        Assert.Equal(MaterialPresets.GetMetalColor(new MaterialSpec(MaterialKind.Gold, "14K")),
+            MaterialPresets.GetMetalColor(new MaterialSpec(MaterialKind.Gold, null)));
+        Assert.Equal(Vector3.One, MaterialPresets.GetMetalColor(new MaterialSpec(MaterialKind.Gold, "15K")));
     }
 }

@@ -94,13 +94,13 @@ namespace BelroTia.Rendering
         }
 
         /// <summary>
-        /// Exact, case-sensitive match on the purity name. An unknown kind, a null purity or an
-        /// unlisted purity all give Vector3.One, which renders as plain white.
+        /// Exact, case-sensitive match on the purity name; a null purity takes the kind's default.
+        /// An unknown kind or an unlisted purity gives Vector3.One, which renders as plain white.
         /// </summary>
         public static Vector3 GetMetalColor(MaterialSpec spec)
         {
             var kind = spec.Kind;
-            var purity = spec.Purity;
+            var purity = spec.Purity ?? GetDefaultPurity(kind);
             if (MetalPurities.TryGetValue(kind, out var rows))
                 foreach (var (name, color) in rows)
                     if (name == purity)

@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using BelroTia.Cloud;
 using Xunit;
@@ -57,6 +60,23 @@ public sealed class CloudTests
             Assert.Equal("You're not signed in.", e.Message);
         }
         finally { Client.SignedInChanged -= changed; }
+    }
+
+    [Fact]
+    public async Task CancellingASignInTheBrowserNeverAnsweredIsACancelNotATimeout()
+    {
+        // A port nothing listens on: the browser gets no page, so no callback ever comes.
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        Environment.SetEnvironmentVariable("NORDERO_PORTAL_URL", $"http://127.0.0.1:{port}");
+        try
+        {
+            using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Client.SignInAsync("nordero-tests", cancel.Token));
+        }
+        finally { Environment.SetEnvironmentVariable("NORDERO_PORTAL_URL", _portal.Url); }
     }
 
     [Fact]

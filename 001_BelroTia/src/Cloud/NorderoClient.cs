@@ -118,16 +118,17 @@ namespace BelroTia.Cloud
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
             timeout.CancelAfter(TimeSpan.FromMinutes(10));
             // Stopping the listener is what unblocks AcceptTcpClientAsync, which takes no token;
-            // the pending accept then throws and is turned into the timeout message below.
+            // the pending accept then throws and is turned into cancellation or the timeout below.
             using var reg = timeout.Token.Register(listener.Stop);
             while (true)
             {
                 TcpClient client;
-                // Any accept failure after cancellation is reported as a timeout, including a
-                // cancel from the caller's own token, since the linked source fires for both.
+                // The linked source fires for both: the caller's own cancel surfaces as
+                // cancellation, and only the ten-minute limit as a timeout.
                 try { client = await listener.AcceptTcpClientAsync(); }
                 catch (Exception) when (timeout.IsCancellationRequested)
                 {
+                    cancel.ThrowIfCancellationRequested();
                     throw new NorderoException("Sign-in timed out. Please try again.");
                 }
                 using (client)

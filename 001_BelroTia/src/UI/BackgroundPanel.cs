@@ -68,8 +68,10 @@ public sealed class BackgroundPanel : StackPanel
         string? error = _view.LoadSkyImage(dialog.FileName);
         _skyStatus.Text = error ?? "Using " + Path.GetFileName(dialog.FileName);
         if (error != null) return;
-        // The sky combo's handler passes the choice on to the surface and shows the sky.
+        // The combo's handler passes Custom on to the surface only when the choice changes, so a
+        // second picture while Custom is chosen raises nothing: the sky is shown here either way.
         _sky.SelectedItem = SkyPreset.Custom;
+        Show(BackgroundMode.Sky);
     }
 
     // The mode combo's handler sets the surface's mode.

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -66,11 +64,7 @@ public sealed class CloudTests
     public async Task CancellingASignInTheBrowserNeverAnsweredIsACancelNotATimeout()
     {
         // A port nothing listens on: the browser gets no page, so no callback ever comes.
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        Environment.SetEnvironmentVariable("NORDERO_PORTAL_URL", $"http://127.0.0.1:{port}");
+        Environment.SetEnvironmentVariable("NORDERO_PORTAL_URL", $"http://127.0.0.1:{PortalFixture.ClosedPort()}");
         try
         {
             using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using BelroTia.Cloud;
@@ -59,6 +61,16 @@ public sealed class PortalFixture : IDisposable
     }
 
     public static Task SignedInAsync() => NorderoClient.Shared.IsSignedIn ? Task.CompletedTask : SignInAsync();
+
+    /// <summary>A loopback port just given back, so nothing listens on it.</summary>
+    public static int ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     public void Dispose()
     {

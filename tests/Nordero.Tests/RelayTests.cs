@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
@@ -33,11 +32,7 @@ public sealed class RelayTests
         Assert.Equal((400, "The sign-in code isn't valid."), (refused.Status, JsonNode.Parse(refused.Text)["error"].Str));
 
         // Nothing listens on a port just given back: no answer at all is status 0.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var unanswered = await Relay.SendViaHelperAsync(new RawRequest { Url = $"http://127.0.0.1:{port}/" }, CancellationToken.None);
+        var unanswered = await Relay.SendViaHelperAsync(new RawRequest { Url = $"http://127.0.0.1:{PortalFixture.ClosedPort()}/" }, CancellationToken.None);
         Assert.Equal(0, unanswered.Status);
     }
 

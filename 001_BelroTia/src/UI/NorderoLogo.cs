@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using BelroTia.Shell;
 
 namespace BelroTia.RhinoPlugin.UI;
 
@@ -37,11 +38,11 @@ public static class NorderoLogo
 
     private static Drawing CreateMark()
     {
-        // The top bar's selected-tab blue and its tab text colour (ZenveNia's MainWindow).
-        var square = new GeometryDrawing(new SolidColorBrush(Color.FromRgb(68, 89, 139)), null,
+        // The top bar's selected-tab blue and its tab text colour (ZenveNia's MainWindow), as the shell's theme keeps them.
+        var square = new GeometryDrawing(NorderoTheme.Brand, null,
             new RectangleGeometry(new Rect(0, 0, 1, 1), 0.22, 0.22));
         // A cut stone seen from the side: table, crown down to the girdle, pavilion to the culet.
-        var gem = new GeometryDrawing(new SolidColorBrush(Color.FromRgb(215, 222, 236)), null,
+        var gem = new GeometryDrawing(NorderoTheme.SidebarFg, null,
             Geometry.Parse("M 0.34,0.26 L 0.66,0.26 L 0.80,0.42 L 0.50,0.78 L 0.20,0.42 Z"));
         var mark = new DrawingGroup();
         mark.Children.Add(square);

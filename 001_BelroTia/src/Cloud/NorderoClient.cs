@@ -600,7 +600,11 @@ namespace BelroTia.Cloud
                     Body = Encoding.UTF8.GetBytes(JsonNode.Write(
                         new Dictionary<string, object?> { ["refresh_token"] = _session.RefreshToken })),
                 };
+                var refreshing = _session;
                 var res = await SendRawAsync(req, cancel);
+                // A sign-out (or a new sign-in) while the request was in flight wins; its answer
+                // is dropped so it can't bring the old session back.
+                if (!ReferenceEquals(_session, refreshing)) { return; }
                 // 400 or 401 means the refresh grant itself was rejected, so the stored session is
                 // dropped; other failures leave it in place for a later retry.
                 if (res.Status == 400 || res.Status == 401)

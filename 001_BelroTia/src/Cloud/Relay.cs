@@ -92,8 +92,9 @@ public static class Relay
 
     private static Process EnsureHelper()
     {
-        // Reuses the running helper; one that has exited is replaced.
+        // Reuses the running helper; one that has exited is released and replaced.
         if (_helper != null && !_helper.HasExited) return _helper;
+        if (_helper != null) Kill(_helper);
 
         var path = HelperPath;
         if (!File.Exists(path))
@@ -121,6 +122,8 @@ public static class Relay
         // Clears the cached helper only if it is still this process, so a newer helper is left in
         // place.
         if (ReferenceEquals(_helper, p)) _helper = null;
+        // Releases the process handle and its pipes; a discarded helper is never used again.
+        p.Dispose();
     }
 
     /// <summary>

@@ -53,6 +53,9 @@ public sealed partial class D3D11HostControl : HwndHost
     private const int RawMouseButtonDataOffset = 30;
     private const int RawMouseLastXOffset = 36;
     private const int RawMouseLastYOffset = 40;
+    // usFlags opens RAWMOUSE; MOUSE_MOVE_ABSOLUTE marks lLastX/lLastY as positions, not motion.
+    private const int RawMouseFlagsOffset = 24;
+    private const ushort MouseMoveAbsolute = 0x0001;
     private const ushort RiMouseRightButtonDown = 0x0004;
     private const ushort RiMouseRightButtonUp = 0x0008;
     private const ushort RiMouseMiddleButtonDown = 0x0010;
@@ -140,6 +143,8 @@ public sealed partial class D3D11HostControl : HwndHost
     private const float OrbitSensitivity = 0.006f;
     private const float PanSensitivity = 0.0015f;
     private bool _isOrbiting;
+    private int _lastAbsoluteX, _lastAbsoluteY;
+    private bool _hasAbsolutePosition;
     private bool _isPanning;
     private bool _hasFramedCamera;
     private float _environmentRotationDegrees = -102f;
@@ -683,6 +688,15 @@ public sealed partial class D3D11HostControl : HwndHost
             ushort buttonFlags = (ushort)Marshal.ReadInt16(buffer, RawMouseButtonFlagsOffset);
             int lastX = Marshal.ReadInt32(buffer, RawMouseLastXOffset);
             int lastY = Marshal.ReadInt32(buffer, RawMouseLastYOffset);
+            if ((Marshal.ReadInt16(buffer, RawMouseFlagsOffset) & MouseMoveAbsolute) != 0)
+            {
+                // Remote desktop and virtual machines send positions from 0 to 65535 across the
+                // screen: the motion is the change since the previous packet, in screen units.
+                int x = (int)(lastX * SystemParameters.PrimaryScreenWidth / 65535);
+                int y = (int)(lastY * SystemParameters.PrimaryScreenHeight / 65535);
+                (lastX, lastY) = _hasAbsolutePosition ? (x - _lastAbsoluteX, y - _lastAbsoluteY) : (0, 0);
+                (_lastAbsoluteX, _lastAbsoluteY, _hasAbsolutePosition) = (x, y, true);
+            }
 
             bool cursorInView = IsPointerOverView();
 

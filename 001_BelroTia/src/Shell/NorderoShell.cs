@@ -141,7 +141,8 @@ namespace BelroTia.Shell
 
             // SignedInChanged may be raised off the UI thread, so the handler is queued onto the
             // dispatcher before it touches any element.
-            _client.SignedInChanged += () => Dispatcher.BeginInvoke(new Action(OnSignedInChanged));
+            _onSignedInChanged = () => Dispatcher.BeginInvoke(new Action(OnSignedInChanged));
+            _client.SignedInChanged += _onSignedInChanged;
 
             Loaded += async (_, _) =>
             {
@@ -163,13 +164,15 @@ namespace BelroTia.Shell
         private int _pageVersion;
         private int _loadVersion; // so a slow file load doesn't clobber the one opened after it
         private CancellationTokenSource _signInCancel;
+        // Kept so Shutdown can unhook it: the client outlives the shell.
+        private readonly Action _onSignedInChanged;
 
         public IShellHost Host => _host;
         public NorderoClient Client => _client;
         public NorderoSettings Settings => _settings;
 
-        /// <summary>Stops the viewer and any sign-in still in progress, so no event
-        /// can reach the page once the host has removed it.</summary>
+        /// <summary>Stops the viewer and any sign-in still in progress, and unhooks the client's
+        /// sign-in event, so no event can reach the page once the host has removed it.</summary>
         public void Shutdown()
         {
             // The current content's detach runs before the view shuts down, so whatever drives the
@@ -180,6 +183,7 @@ namespace BelroTia.Shell
             // This cancels only the sign-in started most recently, because each attempt replaces
             // _signInCancel.
             _signInCancel?.Cancel();
+            _client.SignedInChanged -= _onSignedInChanged;
         }
 
         // --- Sidebar ---
@@ -334,6 +338,8 @@ namespace BelroTia.Shell
             // is still loading.
             BuildNav();
 
+            // An open preview is closed properly, so a download still in flight can't reopen it.
+            CloseViewer(rebuild: false);
             _viewerArea.Visibility = WpfVisibility.Collapsed;
             _pageScroll.Visibility = WpfVisibility.Visible;
 
@@ -1014,7 +1020,11 @@ namespace BelroTia.Shell
                 Filter = "3D model|*" + Path.GetExtension(filename),
             };
             if (dialog.ShowDialog(WpfWindow.GetWindow(this)) == true)
-                File.WriteAllBytes(dialog.FileName, bytes);
+            {
+                // A read-only folder, a locked file or a full disk is reported, not thrown.
+                try { File.WriteAllBytes(dialog.FileName, bytes); }
+                catch (Exception ex) { Alert("Couldn't save the file: " + ex.Message); }
+            }
         }
 
         /// <summary>Saves a downloaded model into the user's Documents\Nordero folder so the

@@ -30,6 +30,7 @@ public sealed class PreviewView : Grid
     private WindowStyle _savedWindowStyle;
     private ResizeMode _savedResizeMode;
     private bool _shutDown;
+    private TaskCompletionSource<BitmapSource?>? _pendingCapture; // so Shutdown can end a waiting capture
     private readonly bool _compact;
 
     public event Action<bool>? FullscreenChanged;
@@ -176,6 +177,8 @@ public sealed class PreviewView : Grid
         // The animation panel is shut down before the render surface it drives is disposed.
         _animationPanel.Shutdown();
         _renderSurface.Dispose();
+        // No frame comes after this, so a capture still waiting gets null.
+        _pendingCapture?.TrySetResult(null);
     }
 
     public void SetMaterialChangeCallback(Action callback) => _materialPanel.SetOnMaterialChanged(callback);
@@ -246,6 +249,7 @@ public sealed class PreviewView : Grid
         }
 
         var started = DateTime.UtcNow;
+        _pendingCapture = done;
         // Replaces any earlier FrameCaptured handler; only one capture can be pending at a time.
         _renderSurface.FrameCaptured = (pixels, stride, width, height) =>
         {

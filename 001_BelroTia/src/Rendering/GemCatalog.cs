@@ -197,7 +197,7 @@ namespace BelroTia.Rendering
             // example, a max of 0.11 gives 0.5, and anything at or above 0.22 gives 1.
             var brightness = Math.Max(0.12f, Math.Min(1f, max / neutral));
             n = new Vector3(
-                (float)Math.Pow(n.X, Rounding), (float)Math.Pow(n.Y, Rounding), (float)Math.Pow(n.Z, Rounding));
+                (float)Math.Pow(n.X, SofteningExponent), (float)Math.Pow(n.Y, SofteningExponent), (float)Math.Pow(n.Z, SofteningExponent));
             // The 0.9 factor means a tinted gem's brightest channel never exceeds 0.9.
             return n * (0.9f * brightness);
         }
@@ -210,6 +210,6 @@ namespace BelroTia.Rendering
             c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055f) / 1.055f, 2.4f);
 
         // Exponent that softens normalized colors: 1 keeps the full hue, lower gives a milder one.
-        private const double Rounding = 0.6;
+        private const double SofteningExponent = 0.6;
     }
 }

@@ -48,10 +48,10 @@ namespace BelroTia.Shell
                     {
                         var layer = l["layer"].Str;
                         if (layer == null) continue;
-                        var kind = l["value"].Str;
+                        var value = l["value"].Str;
                         // Layers whose value is not a string are dropped; the model key still gets
                         // a (possibly empty) dictionary.
-                        if (kind != null) layers[layer] = kind;
+                        if (value != null) layers[layer] = value;
                     }
                     s._choices[key] = layers;
                 }
@@ -75,29 +75,23 @@ namespace BelroTia.Shell
                 sb.Append(string.Join(",", RecentFiles.ConvertAll(Quote)));
                 sb.Append("],\n  \"materialChoices\": [");
                 bool first = true;
-                foreach (var choice in _choices)
+                foreach (var (key, layers) in _choices)
                 {
-                    var key = choice.Key;
-                    var layers = choice.Value;
                     if (!first) sb.Append(',');
                     first = false;
                     sb.Append("\n    {\"key\": ").Append(Quote(key)).Append(", \"layers\": [");
                     var parts = new List<string>();
-                    foreach (var entry in layers)
+                    foreach (var (layer, value) in layers)
                     {
-                        var layer = entry.Key;
-                        var kind = entry.Value;
-                        parts.Add(JsonNode.Write(new Dictionary<string, object> { ["layer"] = layer, ["value"] = kind }));
+                        parts.Add(JsonNode.Write(new Dictionary<string, object> { ["layer"] = layer, ["value"] = value }));
                     }
                     sb.Append(string.Join(",", parts)).Append("]}");
                 }
                 sb.Append("],\n  \"uploads\": [");
                 {
                     var parts = new List<string>();
-                    foreach (var upload in _uploads)
+                    foreach (var (path, fileId) in _uploads)
                     {
-                        var path = upload.Key;
-                        var fileId = upload.Value;
                         parts.Add(JsonNode.Write(new Dictionary<string, object> { ["path"] = path, ["fileId"] = fileId }));
                     }
                     sb.Append(string.Join(",", parts)).Append("]\n}\n");

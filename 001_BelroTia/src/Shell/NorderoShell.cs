@@ -579,17 +579,17 @@ namespace BelroTia.Shell
                 }
                 else
                 {
-                    var grid = new StackPanel();
+                    var list = new StackPanel();
                     for (int i = 0; i < bags.Count; i++)
                     {
                         var bag = bags[i];
-                        grid.Children.Add(NorderoTheme.ListRow(bag.Bag.Title,
+                        list.Children.Add(NorderoTheme.ListRow(bag.Bag.Title,
                             Join(bag.SharedBy, bag.ViaCompany), i,
                             () => ShowPage(PageKind.Bag, bag.Bag.Id),
                             NorderoTheme.Pill(bag.Bag.Status == "finished" ? "Finished" : "Active", NorderoTheme.BrandTint, NorderoTheme.BrandDarker),
                             NorderoTheme.AccessBadge(bag.Access)));
                     }
-                    stack.Children.Add(NorderoTheme.CardBox(grid, default));
+                    stack.Children.Add(NorderoTheme.CardBox(list, default));
                 }
                 stack.Children.Add(Section("Files"));
             }
@@ -600,15 +600,15 @@ namespace BelroTia.Shell
             }
             else
             {
-                var grid = new StackPanel();
+                var list = new StackPanel();
                 for (int i = 0; i < files.Count; i++)
                 {
                     var file = files[i];
-                    grid.Children.Add(NorderoTheme.ListRow(file.Filename, Join(file.SharedBy, file.ViaCompany) + "  ·  " + NorderoTheme.Date(file.SharedAt), i,
+                    list.Children.Add(NorderoTheme.ListRow(file.Filename, Join(file.SharedBy, file.ViaCompany) + "  ·  " + NorderoTheme.Date(file.SharedAt), i,
                         () => OpenCloudFile(file.Id, file.Filename),
                         NorderoTheme.AccessBadge(file.Access)));
                 }
-                stack.Children.Add(NorderoTheme.CardBox(grid, default));
+                stack.Children.Add(NorderoTheme.CardBox(list, default));
             }
             return stack;
         }
@@ -655,35 +655,35 @@ namespace BelroTia.Shell
 
         private async Task<WpfUIElement> BagPage(string bagId)
         {
-            var d = await _client.GetBagAsync(bagId);
+            var detail = await _client.GetBagAsync(bagId);
             // Access is compared as a string. "owner" unlocks Share, and "view" adds the view-only
             // note.
-            bool owner = d.Access == "owner";
+            bool owner = detail.Access == "owner";
 
             var actions = new List<WpfUIElement>();
-            if (owner) actions.Add(NorderoTheme.PrimaryButton("Share", (_, _) => ShareDialog.Show(WpfWindow.GetWindow(this), ShareTarget.Bag(bagId), d.Bag.Title)));
+            if (owner) actions.Add(NorderoTheme.PrimaryButton("Share", (_, _) => ShareDialog.Show(WpfWindow.GetWindow(this), ShareTarget.Bag(bagId), detail.Bag.Title)));
             actions.Add(NorderoTheme.SecondaryButton("Open on website", (_, _) => OpenInBrowser(NorderoClient.BaseUrl + "/bags/" + bagId)));
 
             var stack = new StackPanel();
             // For example, a finished bag shared for viewing reads "Finished · shared with you ·
             // view only". An owner sees only "Finished" or "Active".
-            string meta = (d.Bag.Status == "finished" ? "Finished" : "Active")
-                + (owner ? "" : " · shared with you" + (d.Access == "view" ? " · view only" : ""));
-            stack.Children.Add(NorderoTheme.PageHeader(d.Bag.Title, meta, actions.ToArray()));
+            string meta = (detail.Bag.Status == "finished" ? "Finished" : "Active")
+                + (owner ? "" : " · shared with you" + (detail.Access == "view" ? " · view only" : ""));
+            stack.Children.Add(NorderoTheme.PageHeader(detail.Bag.Title, meta, actions.ToArray()));
 
             // Left column: label/value fields, then description.
             var left = new StackPanel();
             left.Children.Add(CardTitle("Label"));
-            if (d.Bag.Fields.Count > 0)
+            if (detail.Bag.Fields.Count > 0)
             {
                 var fieldGrid = new Grid();
                 fieldGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
                 fieldGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                for (int i = 0; i < d.Bag.Fields.Count; i++)
+                for (int i = 0; i < detail.Bag.Fields.Count; i++)
                 {
                     fieldGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                    var k = new TextBlock { Text = d.Bag.Fields[i].Key, Foreground = NorderoTheme.TextMuted, Margin = new WpfThickness(0, 3, 8, 3) };
-                    var v = new TextBlock { Text = d.Bag.Fields[i].Value, Foreground = NorderoTheme.Text, TextWrapping = TextWrapping.Wrap, Margin = new WpfThickness(0, 3, 0, 3) };
+                    var k = new TextBlock { Text = detail.Bag.Fields[i].Key, Foreground = NorderoTheme.TextMuted, Margin = new WpfThickness(0, 3, 8, 3) };
+                    var v = new TextBlock { Text = detail.Bag.Fields[i].Value, Foreground = NorderoTheme.Text, TextWrapping = TextWrapping.Wrap, Margin = new WpfThickness(0, 3, 0, 3) };
                     // Keys stay in column 0 and values go to column 1, one grid row per field, in
                     // field order.
                     Grid.SetRow(k, i); Grid.SetRow(v, i); Grid.SetColumn(v, 1);
@@ -695,16 +695,16 @@ namespace BelroTia.Shell
             {
                 left.Children.Add(new TextBlock { Text = "No details yet.", Foreground = NorderoTheme.TextMuted });
             }
-            if (!string.IsNullOrWhiteSpace(d.Bag.Description))
+            if (!string.IsNullOrWhiteSpace(detail.Bag.Description))
             {
                 left.Children.Add(CardTitle("Description", 12));
-                left.Children.Add(new TextBlock { Text = d.Bag.Description, TextWrapping = TextWrapping.Wrap, Foreground = NorderoTheme.Text });
+                left.Children.Add(new TextBlock { Text = detail.Bag.Description, TextWrapping = TextWrapping.Wrap, Foreground = NorderoTheme.Text });
             }
 
             // Manufacturing steps.
-            var middle = new StackPanel();
-            middle.Children.Add(CardTitle("Manufacturing"));
-            foreach (var step in d.Steps)
+            var steps = new StackPanel();
+            steps.Children.Add(CardTitle("Manufacturing"));
+            foreach (var step in detail.Steps)
             {
                 var check = new CheckBox
                 {
@@ -735,7 +735,7 @@ namespace BelroTia.Shell
                         check.IsEnabled = true;
                     }
                 };
-                middle.Children.Add(check);
+                steps.Children.Add(check);
             }
 
             // Files (3D models only).
@@ -743,7 +743,7 @@ namespace BelroTia.Shell
             files.Children.Add(CardTitle("Files"));
             // Only "model3dm" and "stl" kinds are listed, because those are the only files the
             // viewer opens.
-            var models = d.Files.Where(f => f.Kind is "model3dm" or "stl").ToList();
+            var models = detail.Files.Where(f => f.Kind is "model3dm" or "stl").ToList();
             if (models.Count == 0)
                 files.Children.Add(new TextBlock { Text = "No 3D files yet.", Foreground = NorderoTheme.TextMuted });
             foreach (var f in models)
@@ -753,8 +753,7 @@ namespace BelroTia.Shell
                 view.Padding = new WpfThickness(10, 3, 10, 3);
                 DockPanel.SetDock(view, Dock.Right);
                 row.Children.Add(view);
-                var name = new TextBlock { Text = f.Filename + (f.InUse ? "  (in use)" : ""), Foreground = NorderoTheme.Text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-                row.Children.Add(name);
+                row.Children.Add(new TextBlock { Text = f.Filename + (f.InUse ? "  (in use)" : ""), Foreground = NorderoTheme.Text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
                 files.Children.Add(row);
             }
 
@@ -769,7 +768,7 @@ namespace BelroTia.Shell
 
             var leftCard = NorderoTheme.CardBox(left, new WpfThickness(16));
             var right = new StackPanel();
-            right.Children.Add(NorderoTheme.CardBox(middle, new WpfThickness(16)));
+            right.Children.Add(NorderoTheme.CardBox(steps, new WpfThickness(16)));
             var filesCard = NorderoTheme.CardBox(files, new WpfThickness(16));
             filesCard.Margin = new WpfThickness(0, 16, 0, 0);
             right.Children.Add(filesCard);
@@ -884,7 +883,7 @@ namespace BelroTia.Shell
             if (rebuild) ShowPage(_page, _bagId); // pop back to the page the preview came from
         }
 
-        private void ViewModel(string choicesKey, Func<IReadOnlyDictionary<string, MaterialSpec>, LoadedModel> load)
+        private void ShowModel(string choicesKey, Func<IReadOnlyDictionary<string, MaterialSpec>, LoadedModel> load)
         {
             View.SetMaterialsHint("Materials are set per layer. Your choices are remembered for this file on this computer.");
             View.ClearSelectionBoundsProvider();
@@ -935,7 +934,7 @@ namespace BelroTia.Shell
             _settings.AddRecent(path);
             // A local file's choices are keyed by its path.
             ShowViewer(Path.GetFileName(path), status: "Loading…", actions: Array.Empty<WpfUIElement>(), showBack: true,
-                attach: _ => ViewModel(path, choices => _host.LoadFile(path, choices)),
+                attach: _ => ShowModel(path, choices => _host.LoadFile(path, choices)),
                 detach: null);
         }
 
@@ -993,7 +992,7 @@ namespace BelroTia.Shell
             string ext = Path.GetExtension(detail.Filename).ToLowerInvariant() == ".stl" ? ".stl" : ".3dm";
 
             ShowViewer(detail.Filename, "Loading…", actions, showBack: true,
-                attach: _ => ViewModel("cloud:" + fileId, choices =>
+                attach: _ => ShowModel("cloud:" + fileId, choices =>
                 {
                     // A fresh name each load, so two loads never share a temp file.
                     var tempPath = Path.Combine(Path.GetTempPath(), "nordero-" + Guid.NewGuid().ToString("N") + ext);

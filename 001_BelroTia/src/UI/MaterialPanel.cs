@@ -104,8 +104,7 @@ public sealed class MaterialPanel : StackPanel
                 Apply(new MaterialSpec(current.Kind, purity));
         };
 
-        var content = Ui.Stack(Ui.Row(categoryCombo, kindCombo, purityCombo));
-        var box = Ui.Section(layer.Name, content);
+        var box = Ui.Section(layer.Name, Ui.Stack(Ui.Row(categoryCombo, kindCombo, purityCombo)));
         box.Margin = new Thickness(0, 0, 0, 6);
         return box;
     }

@@ -62,7 +62,7 @@ public sealed class PreviewView : Grid
         var recenterButton = ToolbarButton("Recenter", Recenter, recenterTooltip);
         // This toggle is only added to the toolbar when not compact, but its handlers are wired
         // either way.
-        var ffxivToggle = new ToggleButton
+        var rayTracingToggle = new ToggleButton
         {
             Content = "Ray-traced metal",
             IsChecked = _renderSurface.RayTracing,
@@ -70,8 +70,8 @@ public sealed class PreviewView : Grid
             Margin = new Thickness(0, 0, 6, 0),
             ToolTip = "Metal reflects the rest of the piece, darkens in crevices and catches shadows (turn off if the view gets slow on a very heavy model; stones are always ray traced)",
         };
-        ffxivToggle.Checked += (_, _) => _renderSurface.RayTracing = true;
-        ffxivToggle.Unchecked += (_, _) => _renderSurface.RayTracing = false;
+        rayTracingToggle.Checked += (_, _) => _renderSurface.RayTracing = true;
+        rayTracingToggle.Unchecked += (_, _) => _renderSurface.RayTracing = false;
 
         var qualityCombo = new ComboBox
         {
@@ -90,8 +90,8 @@ public sealed class PreviewView : Grid
         qualityCombo.SelectedIndex = (int)_renderSurface.Quality;
         qualityCombo.SelectionChanged += (_, _) =>
         {
-            if (qualityCombo.SelectedItem is ComboBoxItem { Tag: RenderQuality quality2 })
-                _renderSurface.Quality = quality2;
+            if (qualityCombo.SelectedItem is ComboBoxItem { Tag: RenderQuality selectedQuality })
+                _renderSurface.Quality = selectedQuality;
         };
         var qualityLabel = new TextBlock
         {
@@ -126,7 +126,7 @@ public sealed class PreviewView : Grid
         toolbar.Children.Add(_orbitButton);
         toolbar.Children.Add(recenterButton);
         if (!compact)
-            toolbar.Children.Add(ffxivToggle);
+            toolbar.Children.Add(rayTracingToggle);
         toolbar.Children.Add(qualityLabel);
         toolbar.Children.Add(qualityCombo);
         toolbar.Children.Add(_recordingMarker);

@@ -107,21 +107,20 @@ internal static class Ui
         row.Children.Add(valueText);
         row.Children.Add(Label(label));
 
-        var silder = new Slider
+        slider = new Slider
         {
             Minimum = min,
             Maximum = max,
             Value = value,
             Margin = new Thickness(0, 0, 0, 4),
         };
-        silder.ValueChanged += (_, e) =>
+        slider.ValueChanged += (_, e) =>
         {
             // The readout is updated before onChanged runs, so the label shows the new value even
             // if the callback throws.
             valueText.Text = format(e.NewValue);
             onChanged(e.NewValue);
         };
-        slider = silder;
-        return Stack(row, silder);
+        return Stack(row, slider);
     }
 }

@@ -33,10 +33,10 @@ public sealed partial class D3D11HostControl : HwndHost
         // support for the HDR format. If none is supported, the count stays at 1 with quality 0.
         for (int sc = _qualitySettings.MsaaSamples; sc > 1; sc /= 2)
         {
-            int quality = (int)_device.CheckMultisampleQualityLevels(Format.R16G16B16A16_Float, (uint)sc);
+            int qualityLevels = (int)_device.CheckMultisampleQualityLevels(SceneFormat, (uint)sc);
             // Quality levels are counted from one, so the highest usable quality index is the
             // reported count minus one.
-            if (quality > 0) { _sampleCount = sc; _sampleQuality = quality - 1; break; }
+            if (qualityLevels > 0) { _sampleCount = sc; _sampleQuality = qualityLevels - 1; break; }
         }
         // Cleared before creation so the render loop does not rebuild again on the next tick.
         _sizeResourcesStale = false;
@@ -50,7 +50,7 @@ public sealed partial class D3D11HostControl : HwndHost
             Height = (uint)sceneH,
             MipLevels = 1,
             ArraySize = 1,
-            Format = Format.R16G16B16A16_Float,
+            Format = SceneFormat,
             SampleDescription = sampleDescription,
             Usage = ResourceUsage.Default,
             BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource
@@ -79,7 +79,7 @@ public sealed partial class D3D11HostControl : HwndHost
             Height = (uint)sceneH,
             MipLevels = 1,
             ArraySize = 1,
-            Format = Format.R16G16B16A16_Float,
+            Format = SceneFormat,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
             BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource
@@ -96,7 +96,7 @@ public sealed partial class D3D11HostControl : HwndHost
 
         _backBufferTargetView = _device.CreateRenderTargetView(_swapChainBackBuffer);
 
-        for (int level = 0; level < 5; level++)
+        for (int level = 0; level < BloomLevels; level++)
         {
             // Each bloom level halves the previous one, starting at half the scene size. 960 wide
             // gives 480, 240, 120, 60 and 30. Math.Max keeps levels at least 1 pixel for tiny
@@ -109,7 +109,7 @@ public sealed partial class D3D11HostControl : HwndHost
                 Height = (uint)_bloomHeights[level],
                 MipLevels = 1,
                 ArraySize = 1,
-                Format = Format.R16G16B16A16_Float,
+                Format = SceneFormat,
                 SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Default,
                 BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource
@@ -124,7 +124,7 @@ public sealed partial class D3D11HostControl : HwndHost
 
     private void ReleaseSizeDependentResources()
     {
-        for (int level = 0; level < 5; level++)
+        for (int level = 0; level < BloomLevels; level++)
         {
             _bloomViews[level]?.Dispose(); _bloomViews[level] = null;
             _bloomTargets[level]?.Dispose(); _bloomTargets[level] = null;
@@ -391,7 +391,7 @@ public sealed partial class D3D11HostControl : HwndHost
         // Bloom reads the averaged image rather than the single noisy pass, so bloom converges
         // with the frame.
         BloomPass(_bloomPrefilterPixelShader, _accumulationView!, width, height, 0);
-        for (int level = 1; level < 5; level++)
+        for (int level = 1; level < BloomLevels; level++)
         {
             // Each level downsamples the previous one. The source size is passed so the texel size
             // matches the texture being sampled.
@@ -401,7 +401,7 @@ public sealed partial class D3D11HostControl : HwndHost
         // Upsampling adds each coarser level into the next finer one, ending in level 0, which the
         // composite reads.
         _context.OMSetBlendState(_additiveBlendState);
-        for (int level = 4; level > 0; level--)
+        for (int level = BloomLevels - 1; level > 0; level--)
         {
             BloomPass(_upsamplePixelShader, _bloomViews[level], _bloomWidths[level], _bloomHeights[level], level - 1);
         }
@@ -427,11 +427,11 @@ public sealed partial class D3D11HostControl : HwndHost
     }
 
     private void BloomPass(ID3D11PixelShader shader, ID3D11ShaderResourceView source,
-        int sourceWidth, int sourceHeight, int target)
+        int sourceWidth, int sourceHeight, int targetLevel)
     {
         WritePostConstants(sourceWidth, sourceHeight);
-        _context!.RSSetViewport(new Viewport(_bloomWidths[target], _bloomHeights[target]));
-        _context.OMSetRenderTargets(_bloomTargets[target], null);
+        _context!.RSSetViewport(new Viewport(_bloomWidths[targetLevel], _bloomHeights[targetLevel]));
+        _context.OMSetRenderTargets(_bloomTargets[targetLevel], null);
         _context.PSSetShader(shader);
         _context.PSSetShaderResource(0, source);
         _context.Draw(3, 0);
@@ -444,7 +444,7 @@ public sealed partial class D3D11HostControl : HwndHost
         var constants = new PostConstants
         {
             SourceTexelSize = new Vector2(1f / sourceWidth, 1f / sourceHeight),
-            BloomThreshold = 1f,
+            BloomThreshold = BloomThreshold,
             Exposure = Exposure,
             BloomStrength = BloomStrength
         };
@@ -536,7 +536,7 @@ public sealed partial class D3D11HostControl : HwndHost
 
         // Geometry is shaded only when both the BVH and the environment exist. Scene constants are
         // still uploaded first either way.
-        bool metalPass = _bvhNodeView != null && _environment != null;
+        bool geometryPass = _bvhNodeView != null && _environment != null;
         double rotation = _environmentRotationDegrees * Math.PI / 180;
         Vector3 key = _environment?.KeyLightDirection ?? Vector3.UnitZ;
         var scene = new SceneConstants
@@ -562,7 +562,7 @@ public sealed partial class D3D11HostControl : HwndHost
         _context.Unmap(_sceneConstantBuffer!, 0);
         _context.PSSetConstantBuffer(2, _sceneConstantBuffer);
 
-        if (!metalPass)
+        if (!geometryPass)
         {
             return;
         }
@@ -580,23 +580,23 @@ public sealed partial class D3D11HostControl : HwndHost
         _context.PSSetShader(null);
 
         // Depth pre-pass: nearest surface per pixel, metals and gems alike.
-        foreach (MaterialDrawBuffers draw in _materialBuffers.Values)
+        foreach (MaterialDrawBuffers buffers in _materialBuffers.Values)
         {
             // The 24-byte stride must match the metal input layout.
-            _context.IASetVertexBuffer(0, draw.VertexBuffer, 24, 0);
-            _context.IASetIndexBuffer(draw.IndexBuffer, Format.R32_UInt, 0);
-            _context.DrawIndexed((uint)draw.IndexCount, 0, 0);
+            _context.IASetVertexBuffer(0, buffers.VertexBuffer, VertexPositionNormal.SizeInBytes, 0);
+            _context.IASetIndexBuffer(buffers.IndexBuffer, Format.R32_UInt, 0);
+            _context.DrawIndexed((uint)buffers.IndexCount, 0, 0);
         }
 
         // Color pass with depth test on, depth write off.
         _context.OMSetDepthStencilState(_depthTestOnlyState, 0);
-        foreach (KeyValuePair<MaterialSpec, MaterialDrawBuffers> chrome in _materialBuffers)
+        foreach (KeyValuePair<MaterialSpec, MaterialDrawBuffers> metal in _materialBuffers)
         {
-            if (chrome.Key.IsGemstone)
+            if (metal.Key.IsGemstone)
             {
                 continue;
             }
-            DrawMetalGroup(chrome.Key, chrome.Value);
+            DrawMetalGroup(metal.Key, metal.Value);
         }
 
         // Gems draw after all metals.

@@ -26,11 +26,11 @@ public sealed partial class D3D11HostControl : HwndHost
     /// Bloom uses five levels; the texture, target, view, width and height arrays share one index
     /// per level.
     /// </summary>
-    private readonly ID3D11Texture2D?[] _bloomTextures = new ID3D11Texture2D?[5];
-    private readonly ID3D11RenderTargetView?[] _bloomTargets = new ID3D11RenderTargetView?[5];
-    private readonly ID3D11ShaderResourceView?[] _bloomViews = new ID3D11ShaderResourceView?[5];
-    private readonly int[] _bloomWidths = new int[5];
-    private readonly int[] _bloomHeights = new int[5];
+    private readonly ID3D11Texture2D?[] _bloomTextures = new ID3D11Texture2D?[BloomLevels];
+    private readonly ID3D11RenderTargetView?[] _bloomTargets = new ID3D11RenderTargetView?[BloomLevels];
+    private readonly ID3D11ShaderResourceView?[] _bloomViews = new ID3D11ShaderResourceView?[BloomLevels];
+    private readonly int[] _bloomWidths = new int[BloomLevels];
+    private readonly int[] _bloomHeights = new int[BloomLevels];
 
     private int _windowWidth = 1;
     private int _windowHeight = 1;
@@ -98,7 +98,7 @@ public sealed partial class D3D11HostControl : HwndHost
         _context.IASetInputLayout(_diamondInputLayout);
         // Stride 24 is one vertex of two float3 elements, POSITION at offset 0 and NORMAL at
         // offset 12; it must stay in step with VertexInputElements.
-        _context.IASetVertexBuffer(0, buffers.VertexBuffer, 24);
+        _context.IASetVertexBuffer(0, buffers.VertexBuffer, VertexPositionNormal.SizeInBytes);
         // Indices are 32-bit, so one group may address more than 65,535 vertices.
         _context.IASetIndexBuffer(buffers.IndexBuffer, Format.R32_UInt, 0);
 
@@ -131,7 +131,7 @@ public sealed partial class D3D11HostControl : HwndHost
         _context.IASetInputLayout(_metalInputLayout);
         // Same 24-byte stride as the gem path, so metal and gem groups can share one vertex
         // format.
-        _context.IASetVertexBuffer(0, buffers.VertexBuffer, 24);
+        _context.IASetVertexBuffer(0, buffers.VertexBuffer, VertexPositionNormal.SizeInBytes);
         _context.IASetIndexBuffer(buffers.IndexBuffer, Format.R32_UInt, 0);
 
         _context.VSSetShader(_metalVertexShader!);

@@ -468,10 +468,10 @@ public sealed partial class D3D11HostControl : HwndHost
 
         // The structure strides (32, 48, 16 and 48 bytes) must match the sizes of the GPU structs
         // and the shader's structured-buffer declarations.
-        _bvhNodeBuffer = _device.CreateBuffer<RayTracingScene.GpuNode>(scene.Nodes, BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, 0, 32);
-        _sceneTriangleBuffer = _device.CreateBuffer<RayTracingScene.GpuTriangle>(scene.Triangles, BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, 0, 48);
+        _bvhNodeBuffer = _device.CreateBuffer<RayTracingScene.GpuNode>(scene.Nodes, BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, 0, RayTracingScene.GpuNode.SizeInBytes);
+        _sceneTriangleBuffer = _device.CreateBuffer<RayTracingScene.GpuTriangle>(scene.Triangles, BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, 0, RayTracingScene.GpuTriangle.SizeInBytes);
         _sceneMaterialBuffer = _device.CreateBuffer<Vector4>(scene.Materials, BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, 0, 16);
-        _sceneNormalBuffer = _device.CreateBuffer<RayTracingScene.GpuTriangleNormals>(scene.TriangleNormals, BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, 0, 48);
+        _sceneNormalBuffer = _device.CreateBuffer<RayTracingScene.GpuTriangleNormals>(scene.TriangleNormals, BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, 0, RayTracingScene.GpuTriangleNormals.SizeInBytes);
         _bvhNodeView = _device.CreateShaderResourceView(_bvhNodeBuffer);
         _sceneTriangleView = _device.CreateShaderResourceView(_sceneTriangleBuffer);
         _sceneMaterialView = _device.CreateShaderResourceView(_sceneMaterialBuffer);

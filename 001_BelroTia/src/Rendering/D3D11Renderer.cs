@@ -960,7 +960,7 @@ float4 PSMain(VSOutput input) : SV_TARGET
                 _backgroundPixelShader = _device.CreatePixelShader(pixelBlob.Span, null);
                 // 128 bytes = Colors[4] (4 x 16) + Params, CameraForward, CameraRight and CameraUp
                 // (4 x 16). Dynamic with CPU write, so it can be refilled every frame by mapping.
-                _backgroundConstantBuffer = _device.CreateBuffer(new BufferDescription(128, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+                _backgroundConstantBuffer = _device.CreateBuffer(new BufferDescription(BackgroundConstants.SizeInBytes, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
             }
             // The background: no depth test, no depth write.
             _noDepthState = _device.CreateDepthStencilState(new DepthStencilDescription
@@ -997,12 +997,11 @@ float4 PSMain(VSOutput input) : SV_TARGET
             // BoundsCenter/BoundsRadius (16). This must grow with any field added to PerFrame, in
             // 16-byte steps.
             _perFrameConstantBuffer = _device.CreateBuffer(new BufferDescription(
-                96, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+                PerFrameConstants.SizeInBytes, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
             // One buffer serves b1 for both model shaders: PerMaterial needs 16 bytes and PerGem
             // needs 32, so it is sized for the larger of the two.
-            int materialBufferSize = System.Math.Max(16, 32);
             _perMaterialConstantBuffer = _device.CreateBuffer(new BufferDescription(
-                (uint)materialBufferSize, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+                (uint)System.Math.Max(PerMaterialConstants.SizeInBytes, PerGemConstants.SizeInBytes), BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
 
             // ---------------------------------------------------------------- post-processing shaders
             {
@@ -1213,7 +1212,7 @@ float4 CompositePS(VSOutput input) : SV_TARGET
             // BloomStrength and the float3 padding fill the second, because HLSL packs the float3
             // into the remaining 12 bytes of that register.
             _postConstantBuffer = _device.CreateBuffer(new BufferDescription(
-                32, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+                PostConstants.SizeInBytes, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
 
             // Each new frame is blended into the history, weighted by the blend factor.
             _accumulateBlendState = _device.CreateBlendState(new BlendDescription(Blend.BlendFactor, Blend.InverseBlendFactor, Blend.BlendFactor, Blend.InverseBlendFactor));
@@ -1224,7 +1223,7 @@ float4 CompositePS(VSOutput input) : SV_TARGET
             // in OcclusionRays or ShadowRays turns that effect off in the shader. A MetalBounces
             // of 0 makes TraceReflectionPath return only the half-strength environment term.
             _sceneConstantBuffer = _device.CreateBuffer(new BufferDescription(
-                64, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+                SceneConstants.SizeInBytes, BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
 
             // No culling: mesh winding may be inconsistent, so both sides are rasterized and the
             // shaders turn each normal toward the viewer with FaceForwardNormal.

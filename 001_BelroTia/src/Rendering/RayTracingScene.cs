@@ -147,40 +147,39 @@ namespace BelroTia.Rendering
             stack.Push((0, 0, count));
 
             // Bin scratch arrays, reused for every node.
-            var binCount = new int[BinCount];
-            var binStart = new Vector3[BinCount];
-            var binEnd = new Vector3[BinCount];
+            var binTriangleCount = new int[BinCount];
+            var binMin = new Vector3[BinCount];
+            var binMax = new Vector3[BinCount];
             var rightArea = new float[BinCount];
             var rightCount = new int[BinCount];
 
             while (stack.Count > 0)
             {
                 var (nodeIndex, first, cnt) = stack.Pop();
-                var bounds = new Vector3(float.MaxValue);
+                var boundsMin = new Vector3(float.MaxValue);
                 var boundsMax = new Vector3(float.MinValue);
-                var crossMin = new Vector3(float.MaxValue);
-                var crossMax = new Vector3(float.MinValue);
+                var centroidMin = new Vector3(float.MaxValue);
+                var centroidMax = new Vector3(float.MinValue);
                 for (int i = first; i < first + cnt; i++)
                 {
                     int tri = order[i];
-                    bounds = Vector3.Min(bounds, bmin[tri]);
+                    boundsMin = Vector3.Min(boundsMin, bmin[tri]);
                     boundsMax = Vector3.Max(boundsMax, bmax[tri]);
-                    crossMin = Vector3.Min(crossMin, centroid[tri]);
-                    crossMax = Vector3.Max(crossMax, centroid[tri]);
+                    centroidMin = Vector3.Min(centroidMin, centroid[tri]);
+                    centroidMax = Vector3.Max(centroidMax, centroid[tri]);
                 }
 
-                var node = new GpuNode { Min = bounds, Max = boundsMax, LeftOrFirst = first, Count = cnt };
+                var node = new GpuNode { Min = boundsMin, Max = boundsMax, LeftOrFirst = first, Count = cnt };
                 int bestAxis = -1;
                 int bestSplit = 0;
                 if (cnt > leafSize)
                 {
                     // Surface-area cost (SAH): split only when it beats keeping
                     // the node as a leaf.
-                    float parentArea = cnt * SurfaceArea(bounds, boundsMax);
-                    float bestCost = parentArea;
+                    float bestCost = cnt * HalfSurfaceArea(boundsMin, boundsMax);
                     for (int axis = 0; axis < 3; axis++)
                     {
-                        float min = Get(crossMin, axis), max = Get(crossMax, axis);
+                        float min = AxisComponent(centroidMin, axis), max = AxisComponent(centroidMax, axis);
                         // If all centroids share one coordinate on this axis, binning would divide
                         // by zero, so the axis is skipped. If every axis is skipped the node stays
                         // a leaf.
@@ -191,43 +190,43 @@ namespace BelroTia.Rendering
                         float scale = BinCount / (max - min);
                         for (int i = 0; i < BinCount; i++)
                         {
-                            binCount[i] = 0;
-                            binStart[i] = new Vector3(float.MaxValue);
-                            binEnd[i] = new Vector3(float.MinValue);
+                            binTriangleCount[i] = 0;
+                            binMin[i] = new Vector3(float.MaxValue);
+                            binMax[i] = new Vector3(float.MinValue);
                         }
                         for (int i = first; i < first + cnt; i++)
                         {
                             int tri = order[i];
-                            int b = System.Math.Min(BinCount - 1, (int)((Get(centroid[tri], axis) - min) * scale));
-                            binCount[b]++;
-                            binStart[b] = Vector3.Min(binStart[b], bmin[tri]);
-                            binEnd[b] = Vector3.Max(binEnd[b], bmax[tri]);
+                            int b = System.Math.Min(BinCount - 1, (int)((AxisComponent(centroid[tri], axis) - min) * scale));
+                            binTriangleCount[b]++;
+                            binMin[b] = Vector3.Min(binMin[b], bmin[tri]);
+                            binMax[b] = Vector3.Max(binMax[b], bmax[tri]);
                         }
-                        var rightStart = new Vector3(float.MaxValue);
-                        var rightEnd = new Vector3(float.MinValue);
+                        var rightMin = new Vector3(float.MaxValue);
+                        var rightMax = new Vector3(float.MinValue);
                         int rightTotal = 0;
                         // Suffix sweep: rightCount[i] and rightArea[i] describe bins i through 11,
                         // so a split after bin i can use index i + 1.
                         for (int i = BinCount - 1; i > 0; i--)
                         {
-                            rightTotal += binCount[i];
-                            rightStart = Vector3.Min(rightStart, binStart[i]);
-                            rightEnd = Vector3.Max(rightEnd, binEnd[i]);
+                            rightTotal += binTriangleCount[i];
+                            rightMin = Vector3.Min(rightMin, binMin[i]);
+                            rightMax = Vector3.Max(rightMax, binMax[i]);
                             rightCount[i] = rightTotal;
-                            rightArea[i] = rightTotal > 0 ? SurfaceArea(rightStart, rightEnd) : 0;
+                            rightArea[i] = rightTotal > 0 ? HalfSurfaceArea(rightMin, rightMax) : 0;
                         }
-                        var leftStart = new Vector3(float.MaxValue);
-                        var leftEnd = new Vector3(float.MinValue);
+                        var leftMin = new Vector3(float.MaxValue);
+                        var leftMax = new Vector3(float.MinValue);
                         int leftTotal = 0;
                         for (int i = 0; i < BinCount - 1; i++)
                         {
-                            leftTotal += binCount[i];
-                            leftStart = Vector3.Min(leftStart, binStart[i]);
-                            leftEnd = Vector3.Max(leftEnd, binEnd[i]);
+                            leftTotal += binTriangleCount[i];
+                            leftMin = Vector3.Min(leftMin, binMin[i]);
+                            leftMax = Vector3.Max(leftMax, binMax[i]);
                             // Only splits with triangles on both sides are considered, so neither
                             // child is ever empty.
                             if (leftTotal == 0 || rightCount[i + 1] == 0) continue;
-                            float cost = leftTotal * SurfaceArea(leftStart, leftEnd) + rightCount[i + 1] * rightArea[i + 1];
+                            float cost = leftTotal * HalfSurfaceArea(leftMin, leftMax) + rightCount[i + 1] * rightArea[i + 1];
                             if (cost < bestCost)
                             {
                                 bestCost = cost;
@@ -243,8 +242,8 @@ namespace BelroTia.Rendering
                     nodesList[nodeIndex] = node; // leaf
                     continue;
                 }
-                float axisMin = Get(crossMin, bestAxis);
-                float axisMax = Get(crossMax, bestAxis);
+                float axisMin = AxisComponent(centroidMin, bestAxis);
+                float axisMax = AxisComponent(centroidMax, bestAxis);
                 // The binning formula is recomputed exactly as above, so the partition matches the
                 // bin counts used to choose the split.
                 float scaleAxis = BinCount / (axisMax - axisMin);
@@ -253,7 +252,7 @@ namespace BelroTia.Rendering
                 {
                     // In-place partition: triangles in bins at or below bestSplit stay left, the
                     // rest are swapped to the tail.
-                    if (System.Math.Min(BinCount - 1, (int)((Get(centroid[order[lo]], bestAxis) - axisMin) * scaleAxis)) <= bestSplit)
+                    if (System.Math.Min(BinCount - 1, (int)((AxisComponent(centroid[order[lo]], bestAxis) - axisMin) * scaleAxis)) <= bestSplit)
                         lo++;
                     else { int t = order[lo]; order[lo] = order[hi]; order[hi--] = t; }
                 }
@@ -281,12 +280,12 @@ namespace BelroTia.Rendering
             return new RayTracingScene(nodesList.ToArray(), orderedTris, orderedNormals, materials.ToArray());
         }
 
-        private static float Get(Vector3 v, int axis) => axis == 0 ? v.X : axis == 1 ? v.Y : v.Z;
+        private static float AxisComponent(Vector3 v, int axis) => axis == 0 ? v.X : axis == 1 ? v.Y : v.Z;
 
         /// <summary>
         /// Half the surface area of the box.
         /// </summary>
-        private static float SurfaceArea(Vector3 min, Vector3 max)
+        private static float HalfSurfaceArea(Vector3 min, Vector3 max)
         {
             var d = max - min;
             return d.X * d.Y + d.Y * d.Z + d.Z * d.X;

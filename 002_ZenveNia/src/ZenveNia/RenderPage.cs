@@ -233,12 +233,12 @@ public sealed class RenderPage : WpfDockPanel
             var version = ++_loadVersion;
             _status.Text = "Loading…";
             var choices = _settings.ChoicesFor(choicesKey);
-            LoadedModel group;
+            LoadedModel model;
             try
             {
                 // Loading runs off the UI thread; everything after the await runs back on it,
                 // which is why the viewer and status are only touched below.
-                group = await System.Threading.Tasks.Task.Run(() => load(choices));
+                model = await System.Threading.Tasks.Task.Run(() => load(choices));
             }
             catch (System.Exception ex)
             {
@@ -251,11 +251,11 @@ public sealed class RenderPage : WpfDockPanel
             // never replaces the model or status of the file now shown.
             if (version != _loadVersion) return; // a newer load has started since
 
-            var layers = group.Layers.Select(l => new MaterialLayer(l.Name, l.ShownAs,
+            var layers = model.Layers.Select(l => new MaterialLayer(l.Name, l.ShownAs,
                 spec => _settings.SetChoice(choicesKey, l.Key, spec))).ToList();
-            _preview.LoadGeometry(group.Groups, layers);
+            _preview.LoadGeometry(model.Groups, layers);
             if (frame) _preview.FrameWholeModel();
-            _status.Text = group.StatusText();
+            _status.Text = model.StatusText();
         }
     }
 }
